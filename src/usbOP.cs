@@ -88,19 +88,19 @@ namespace libUsbContorl
 
         public delegate void ReadParamEventHandler(byte[] sParam);
 
-        private static ReadParamEventHandler OnReadParamEvent;
+        private ReadParamEventHandler OnReadParamEvent;
 
         public event ReadParamEventHandler ReadParam
         {
             add
             {
-                OnReadParamEvent += value.Invoke;
+                OnReadParamEvent += value;
             }
             remove
             {
                 if (OnReadParamEvent != null)
                 {
-                    OnReadParamEvent -= OnReadParamEvent;
+                    OnReadParamEvent -= value;
                 }
             }
         }

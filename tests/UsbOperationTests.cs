@@ -109,6 +109,11 @@ namespace libUsbContorl.Tests
             UsbOperation usb = new UsbOperation(64, 4);
             UsbOperation.ReadParamEventHandler handler = packets.Enqueue;
             usb.ReadParam += handler;
+            UsbOperation.ReadParamEventHandler left = p => packets.Enqueue(new byte[0]);
+            usb.ReadParam += left;
+            usb.ReadParam -= left;
+            ConcurrentQueue<byte[]> strays = new ConcurrentQueue<byte[]>();
+            new UsbOperation().ReadParam += strays.Enqueue;
             try
             {
                 usb.FindUSBPrinter();
@@ -124,6 +129,7 @@ namespace libUsbContorl.Tests
                 }
                 Assert.All(packets, p => Assert.InRange(p.Length, 1, 4));
                 Assert.Equal(answer, packets.SelectMany(p => p).ToArray());
+                Assert.Empty(strays);
             }
             finally
             {
