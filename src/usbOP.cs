@@ -361,7 +361,6 @@ namespace libUsbContorl
                     }
                     else
                     {
-                        bool connectStatus = USBPortCrtl.ConnectStatus;
                         return false;
                     }
                 }
