@@ -28,16 +28,16 @@ namespace libUsbContorl
         /// </summary>
         public bool LptState
         {
-            get { return LptPortCrtl.ConnectStatus; }
-            set { LptPortCrtl.ConnectStatus = value; }
+            get { return LptPortCtrl.ConnectStatus; }
+            set { LptPortCtrl.ConnectStatus = value; }
         }
         /// <summary>
         /// 查看USB工作状态
         /// </summary>
         public bool USBState
         {
-            get { return USBPortCrtl.ConnectStatus; }
-            set { USBPortCrtl.ConnectStatus = value; }
+            get { return USBPortCtrl.ConnectStatus; }
+            set { USBPortCtrl.ConnectStatus = value; }
         }
         #endregion
 
@@ -106,8 +106,8 @@ namespace libUsbContorl
         }
         #endregion
 
-        private Usbkernel32 USBPortCrtl = new Usbkernel32();
-        private Usbkernel32 LptPortCrtl = new Usbkernel32();
+        private Usbkernel32 USBPortCtrl = new Usbkernel32();
+        private Usbkernel32 LptPortCtrl = new Usbkernel32();
         static Mutex mutex;
         /// <summary>
         /// 判断程序是否已经启动
@@ -262,11 +262,11 @@ namespace libUsbContorl
                 USBState = false;
                 return USBState;
             }
-            USBPortCrtl.Open(USBPort);
+            USBPortCtrl.Open(USBPort);
             if (bAutoReadThread)
                 BeginRead();
 
-            USBState = USBPortCrtl.ConnectStatus;
+            USBState = USBPortCtrl.ConnectStatus;
             return USBState;
         }
         /// <summary>
@@ -282,7 +282,7 @@ namespace libUsbContorl
                 return USBState;
             }
             LinkUSB(mCurrentDevicePath[USBPort]);
-            USBState = USBPortCrtl.ConnectStatus;
+            USBState = USBPortCtrl.ConnectStatus;
             return USBState;
         }
         public bool LinkUSB(int PID, int VID)
@@ -294,14 +294,14 @@ namespace libUsbContorl
                     LinkUSB(cuusbpath);
             }
 
-            USBState = USBPortCrtl.ConnectStatus;
+            USBState = USBPortCtrl.ConnectStatus;
             return USBState;
         }
         public bool LinkLPT(string strPort)
         {
             if (strPort != "")
             {
-                if (LptPortCrtl.Open(strPort))
+                if (LptPortCtrl.Open(strPort))
                 {
                     LptState = true;
                     return true;
@@ -327,7 +327,7 @@ namespace libUsbContorl
             {
                 int NumberOfBytesWritten = 0;
 
-                if (USBPortCrtl.DataWrite(Senddata, (uint)Sendlength, ref NumberOfBytesWritten))
+                if (USBPortCtrl.DataWrite(Senddata, (uint)Sendlength, ref NumberOfBytesWritten))
                 {
                     if (NumberOfBytesWritten == Sendlength)
                         return true;
@@ -353,7 +353,7 @@ namespace libUsbContorl
 
                 if ((USBState == true))
                 {
-                    Readata = USBPortCrtl.CT_ReadFile(RevPackageLenght);
+                    Readata = USBPortCtrl.CT_ReadFile(RevPackageLenght);
                     if (Readata != null)
                     {
                         return true;
@@ -384,7 +384,7 @@ namespace libUsbContorl
             if ((LptState == true))
             {
                 int NumberOfBytesWritten = 0;
-                if (LptPortCrtl.DataWrite(Senddata, (uint)Senddata.Length, ref NumberOfBytesWritten))
+                if (LptPortCtrl.DataWrite(Senddata, (uint)Senddata.Length, ref NumberOfBytesWritten))
                 {
                     if (NumberOfBytesWritten == Senddata.Length)
                         return true;
@@ -402,7 +402,7 @@ namespace libUsbContorl
         /// </summary>
         public void CloseLptPort()
         {
-            LptPortCrtl.Close();
+            LptPortCtrl.Close();
             LptState = false;
         }
         /// <summary>
@@ -414,7 +414,7 @@ namespace libUsbContorl
             {
                 ReadDataThread.Abort();
             }
-            USBPortCrtl.Close();
+            USBPortCtrl.Close();
             USBState = false;
         }
         #endregion
